@@ -138,7 +138,7 @@ namespace DsCamUpdater.ViewModels
             }
         }
 
-        public System.Collections.ObjectModel.ObservableCollection<CUpdateData> UpdateDatas
+        public System.Collections.ObjectModel.ObservableCollection<SystemData> UpdateDatas
         {
             get
             {
@@ -625,7 +625,7 @@ namespace DsCamUpdater.ViewModels
             progressCount = 100 / this.UpdateDatas.Count / 2;
             Uri baseUri = new Uri(Assembly.GetExecutingAssembly().Location);
 
-            foreach (CUpdateData uptData in UpdateDatas)
+            foreach (SystemData uptData in UpdateDatas)
             {
                 System.Threading.Thread.Sleep(200);
                 string fileName = new Uri(baseUri, "./SysData/" + uptData.FileName).LocalPath;
@@ -704,7 +704,7 @@ namespace DsCamUpdater.ViewModels
             progressCount = 100 / this.UpdateDatas.Count;
             Uri baseUri = new Uri(Assembly.GetExecutingAssembly().Location);
 
-            foreach (CUpdateData uptData in UpdateDatas)
+            foreach (SystemData uptData in UpdateDatas)
             {
                 System.Threading.Thread.Sleep(200);
                 string fileName = new Uri(baseUri, "./SysData/" + uptData.FileName).LocalPath;
