@@ -520,7 +520,7 @@ namespace DsCamUpdater.ViewModels
                     this.CameraName = "DS-Fi3";
                     break;
                 case AppParam.ECamType.DS10:
-                    this.CameraName = "Digial Sight 10";
+                    this.CameraName = "Digital Sight 10";
                     break;
                 default:
                     break;
