@@ -345,6 +345,7 @@ namespace DsCamUpdater.Models
             cUSB.SetTimeOutInfo(60000);
             if (cUSB.SetSystemData(ptrSetSystemDataParam) == false)
             {
+                blnRet = false;
                 int wCamaraStatus = 0;
                 //カメラIF部ステータスコード取得
                 USBInterfaceDef.st_LastErrorInfo strLastErrorInfo = new USBInterfaceDef.st_LastErrorInfo();
