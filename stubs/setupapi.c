@@ -168,19 +168,14 @@ HANDLE CreateFileW(const WCHAR *file_name, DWORD access, DWORD share, void *secu
 {
     WCHAR path[64];
     long product = plugged_product();
-    size_t n;
-    if (product < 0)
+    if (product >= 0 && file_name != NULL)
     {
-        last_error = ERROR_FILE_NOT_FOUND;
-        return INVALID_HANDLE_VALUE;
+        size_t n = device_path(path, product);
+        if (memcmp(file_name, path, (n + 1) * sizeof(WCHAR)) == 0)
+            return new_handle();
     }
-    n = device_path(path, product);
-    if (file_name == NULL || memcmp(file_name, path, (n + 1) * sizeof(WCHAR)) != 0)
-    {
-        last_error = ERROR_FILE_NOT_FOUND;
-        return INVALID_HANDLE_VALUE;
-    }
-    return new_handle();
+    last_error = ERROR_FILE_NOT_FOUND;
+    return INVALID_HANDLE_VALUE;
 }
 
 BOOL CloseHandle(HANDLE h)
@@ -235,6 +230,7 @@ BOOL DeviceIoControl(HANDLE device, DWORD code, void *in, DWORD in_size, void *o
                      DWORD *bytes_returned, void *overlapped)
 {
     char path[4096];
+    int reset;
     long product = plugged_product();
     if (!valid(device))
         return fail(ERROR_INVALID_HANDLE);
@@ -268,9 +264,10 @@ BOOL DeviceIoControl(HANDLE device, DWORD code, void *in, DWORD in_size, void *o
     case IOCTL_GET_BUS_RESET_EVENT:
         if (out == NULL || out_size < sizeof(ResetCompleteEventInfo))
             return driver_fail(ERROR_INSUFFICIENT_BUFFER);
-        ((ResetCompleteEventInfo *)out)->bEventCode = state_path(path, sizeof path, "busreset") && unlink(path) == 0;
-        if (((ResetCompleteEventInfo *)out)->bEventCode)
+        reset = state_path(path, sizeof path, "busreset") && unlink(path) == 0;
+        if (reset)
             first_live_handle = next_handle;
+        ((ResetCompleteEventInfo *)out)->bEventCode = (uint8_t)reset;
         return 1;
     default:
         return driver_fail(ERROR_INVALID_FUNCTION);

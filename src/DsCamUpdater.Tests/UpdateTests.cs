@@ -33,8 +33,9 @@ namespace DsCamUpdater.Tests
                 writer.Write(sum);
                 foreach (uint word in words) writer.Write(word);
             }
-            File.WriteAllBytes(Path.Combine(SysData, name), file.ToArray());
-            return file.ToArray();
+            byte[] bytes = file.ToArray();
+            File.WriteAllBytes(Path.Combine(SysData, name), bytes);
+            return bytes;
         }
 
         static void List(params SystemData[] files)
