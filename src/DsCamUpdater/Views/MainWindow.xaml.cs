@@ -47,6 +47,10 @@ namespace DsCamUpdater
                     e.Cancel = true;
                 }
             }
+            if (!e.Cancel)
+            {
+                CamControl.Instance.MainWindowClosing();
+            }
         }
     }
 }
