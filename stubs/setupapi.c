@@ -12,6 +12,7 @@
  *   sysdata-<sel>.bin   written by SET_SYSTEMDATA with the bytes that the camera received
  *   busreset            while it is there, the next GET_BUS_RESET_EVENT reports a reset and removes it;
  *                       the handles opened before the reset no longer reach the camera
+ * A handle that CloseHandle has closed no longer reaches anything.
  *
  * Build: gcc -shared -fPIC -o stubs/libsetupapi.so stubs/setupapi.c
  */
@@ -66,6 +67,7 @@ static __thread DWORD last_error;
 static DWORD driver_status; /* the error of the last IOCTL that failed */
 static intptr_t next_handle = 0x100;
 static intptr_t first_live_handle; /* a bus reset re-enumerates the camera: older handles are gone */
+static unsigned char closed_handles[65536]; /* by handle number: the handles that CloseHandle closed */
 
 static BOOL fail(DWORD error)
 {
@@ -80,7 +82,8 @@ static HANDLE new_handle(void)
 
 static BOOL valid(HANDLE h)
 {
-    return h != NULL && h != INVALID_HANDLE_VALUE;
+    uintptr_t n = (uintptr_t)h;
+    return h != NULL && h != INVALID_HANDLE_VALUE && !(n < sizeof closed_handles && closed_handles[n]);
 }
 
 /* <DSCAM_DEVICE>/<name>; 0 when DSCAM_DEVICE is not set */
@@ -180,7 +183,12 @@ HANDLE CreateFileW(const WCHAR *file_name, DWORD access, DWORD share, void *secu
 
 BOOL CloseHandle(HANDLE h)
 {
-    return valid(h) ? 1 : fail(ERROR_INVALID_HANDLE);
+    uintptr_t n = (uintptr_t)h;
+    if (!valid(h))
+        return fail(ERROR_INVALID_HANDLE);
+    if (n < sizeof closed_handles)
+        closed_handles[n] = 1;
+    return 1;
 }
 
 HANDLE CreateEventW(void *attributes, BOOL manual_reset, BOOL initial_state, const WCHAR *name)

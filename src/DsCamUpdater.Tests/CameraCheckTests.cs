@@ -1,5 +1,6 @@
 using System.IO;
 using System.Threading;
+using DsCamUpdater.Models;
 using Xunit;
 
 namespace DsCamUpdater.Tests
@@ -68,6 +69,21 @@ namespace DsCamUpdater.Tests
                 Assert.Equal("1.2.3.5", vm.FwVersion);
                 Assert.True(vm.IsConnected);
                 Assert.False(File.Exists(Path.Combine(Device, "busreset")));
+            });
+        }
+
+        [Fact]
+        public void MainWindowClosing_ReleasesCamera()
+        {
+            Plug(DS10);
+            WithViewModel(vm =>
+            {
+                Assert.True(vm.IsConnected);
+                CamControl.Instance.MainWindowClosing(); // what Window_Closing runs once the window closes
+
+                byte[] buf = null;
+                CamControl.Instance.GetCurValue(ref buf, 61, 12);
+                Assert.Equal(new byte[12], buf);
             });
         }
     }
