@@ -4,7 +4,7 @@
  * USB driver would, so that the program's own code runs on a machine without the camera or Windows.
  * Exports setupapi's SetupDiGetClassDevsW, SetupDiEnumDeviceInterfaces, SetupDiGetDeviceInterfaceDetailW,
  * SetupDiDestroyDeviceInfoList, and kernel32's CreateFileW, CloseHandle, GetLastError, DeviceIoControl,
- * CreateEventW, GetOverlappedResult. Every call completes at once.
+ * CreateEventW, GetOverlappedResult. Every call completes at once, but for a GET_REQUEST while `pending` is there.
  *
  * The camera's state lives in the folder that the environment variable DSCAM_DEVICE names:
  *   product             the plugged camera's USB product id in hex; no file, no camera
@@ -12,10 +12,13 @@
  *   sysdata-<sel>.bin   written by SET_SYSTEMDATA with the bytes that the camera received
  *   busreset            while it is there, the next GET_BUS_RESET_EVENT reports a reset and removes it;
  *                       the handles opened before the reset no longer reach the camera
+ *   pending             while it is there, a GET_REQUEST with an OVERLAPPED is left pending (ERROR_IO_PENDING);
+ *                       the camera answers it when GetOverlappedResult waits on that same OVERLAPPED
  * A handle that CloseHandle has closed no longer reaches anything.
  *
  * Build: gcc -shared -fPIC -o stubs/libsetupapi.so stubs/setupapi.c
  */
+#include <errno.h>
 #include <stddef.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -39,6 +42,9 @@ typedef uint16_t WCHAR;
 #define ERROR_NO_MORE_ITEMS 259
 #define ERROR_DEVICE_NOT_CONNECTED 1167
 #define ERROR_INVALID_USER_BUFFER 1784
+#define ERROR_IO_INCOMPLETE 996
+#define ERROR_IO_PENDING 997
+#define STATUS_PENDING 0x103
 
 /* CTL_CODE(0x22, n, METHOD_BUFFERED, FILE_ANY_ACCESS) */
 #define IOCTL(n) ((0x22u << 16) | ((n) << 2))
@@ -55,6 +61,7 @@ typedef uint16_t WCHAR;
 /* Windows' layouts */
 typedef struct { DWORD cbSize; uint8_t InterfaceClassGuid[16]; DWORD Flags; uintptr_t Reserved; } SP_DEVICE_INTERFACE_DATA;
 typedef struct { DWORD cbSize; WCHAR DevicePath[1]; } SP_DEVICE_INTERFACE_DETAIL_DATA_W;
+typedef struct { uintptr_t Internal, InternalHigh; DWORD Offset, OffsetHigh; HANDLE hEvent; } OVERLAPPED;
 
 /* The driver's buffers, as USBInterfaceDef lays them out */
 typedef struct { uint16_t wUSBVersion; int16_t wProductId; DWORD dwDriverVersion; } st_Version;
@@ -68,10 +75,14 @@ static DWORD driver_status; /* the error of the last IOCTL that failed */
 static intptr_t next_handle = 0x100;
 static intptr_t first_live_handle; /* a bus reset re-enumerates the camera: older handles are gone */
 static unsigned char closed_handles[65536]; /* by handle number: the handles that CloseHandle closed */
+/* the GET_REQUEST left pending, until GetOverlappedResult waits on its OVERLAPPED */
+static struct { OVERLAPPED *overlapped; st_getRequestParam param; uint8_t *out; DWORD out_size; } pending;
 
+/* Mono's Marshal.GetLastWin32Error reads errno */
 static BOOL fail(DWORD error)
 {
     last_error = error;
+    errno = (int)error;
     return 0;
 }
 
@@ -196,12 +207,6 @@ HANDLE CreateEventW(void *attributes, BOOL manual_reset, BOOL initial_state, con
     return new_handle();
 }
 
-BOOL GetOverlappedResult(HANDLE h, void *overlapped, DWORD *transferred, BOOL wait)
-{
-    /* every request completes inside DeviceIoControl */
-    return valid(h) ? 1 : fail(ERROR_INVALID_HANDLE);
-}
-
 static BOOL driver_fail(DWORD error)
 {
     driver_status = error;
@@ -234,6 +239,20 @@ static BOOL get_request(const st_getRequestParam *param, uint8_t *out, DWORD out
     return 1;
 }
 
+BOOL GetOverlappedResult(HANDLE h, OVERLAPPED *overlapped, DWORD *transferred, BOOL wait)
+{
+    if (!valid(h))
+        return fail(ERROR_INVALID_HANDLE);
+    if (overlapped->Internal == STATUS_PENDING)
+    {
+        if (!wait || overlapped != pending.overlapped)
+            return fail(ERROR_IO_INCOMPLETE);
+        pending.overlapped = NULL;
+        overlapped->Internal = get_request(&pending.param, pending.out, pending.out_size) ? 0 : driver_status;
+    }
+    return overlapped->Internal == 0 ? 1 : fail((DWORD)overlapped->Internal);
+}
+
 BOOL DeviceIoControl(HANDLE device, DWORD code, void *in, DWORD in_size, void *out, DWORD out_size,
                      DWORD *bytes_returned, void *overlapped)
 {
@@ -258,6 +277,15 @@ BOOL DeviceIoControl(HANDLE device, DWORD code, void *in, DWORD in_size, void *o
     case IOCTL_GET_REQUEST:
         if (in == NULL || in_size < sizeof(st_getRequestParam))
             return driver_fail(ERROR_INVALID_PARAMETER);
+        if (overlapped != NULL && state_path(path, sizeof path, "pending") && access(path, F_OK) == 0)
+        {
+            pending.overlapped = overlapped;
+            pending.param = *(const st_getRequestParam *)in;
+            pending.out = out;
+            pending.out_size = out_size;
+            pending.overlapped->Internal = STATUS_PENDING;
+            return fail(ERROR_IO_PENDING);
+        }
         return get_request(in, out, out_size);
     case IOCTL_GET_LAST_ERROR:
         if (out == NULL || out_size < sizeof(st_LastErrorInfo))

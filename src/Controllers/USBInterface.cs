@@ -196,7 +196,7 @@ namespace DsCamUpdater.Models
             //----------------------         
             // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
             IntPtr lpOverlapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-            lpOverlapped = Marshal.AllocCoTaskMem((Marshal.SizeOf(typeof(int)) * BytesReturned));
+            lpOverlapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
 
             // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
             IntPtr lpBytesPtr = IntPtr.Zero;
@@ -243,6 +243,7 @@ namespace DsCamUpdater.Models
             USBInterfaceDef.st_LastErrorInfo st_LastErrorResult =
                 (USBInterfaceDef.st_LastErrorInfo)(Marshal.PtrToStructure(lpOutBuffer,
                                                                             typeof(USBInterfaceDef.st_LastErrorInfo)));
+            Marshal.FreeHGlobal(lpOutBuffer);
 
             stErrorCode.dwCamaraStatus = st_LastErrorResult.dwCamaraStatus;
             stErrorCode.dwUsbStatus = st_LastErrorResult.dwUsbStatus;
@@ -267,7 +268,7 @@ namespace DsCamUpdater.Models
             //----------------------         
             // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
             IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-            nOverLapped = Marshal.AllocCoTaskMem((Marshal.SizeOf(typeof(System.Int32)) * BytesReturned));
+            nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
 
             // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
             IntPtr lpBytesPtr = IntPtr.Zero;
@@ -323,7 +324,7 @@ namespace DsCamUpdater.Models
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
         IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem((Marshal.SizeOf(typeof(System.Int32)) * BytesReturned));
+        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
 
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
         IntPtr lpBytesPtr = IntPtr.Zero;
@@ -382,7 +383,7 @@ namespace DsCamUpdater.Models
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
         IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem((Marshal.SizeOf(typeof(System.Int32)) * BytesReturned));
+        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
 
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
         IntPtr lpBytesPtr = IntPtr.Zero;
@@ -441,7 +442,7 @@ namespace DsCamUpdater.Models
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
         IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem((Marshal.SizeOf(typeof(System.Int32)) * BytesReturned));
+        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
 
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
         IntPtr lpBytesPtr = IntPtr.Zero;
@@ -499,7 +500,7 @@ namespace DsCamUpdater.Models
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
         IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem((Marshal.SizeOf(typeof(System.Int32)) * BytesReturned));
+        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
 
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
         IntPtr lpBytesPtr = IntPtr.Zero;
@@ -556,7 +557,7 @@ namespace DsCamUpdater.Models
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
         IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem((Marshal.SizeOf(typeof(System.Int32)) * BytesReturned));
+        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
 
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
         IntPtr lpBytesPtr = IntPtr.Zero;
@@ -614,7 +615,7 @@ namespace DsCamUpdater.Models
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
         IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem((Marshal.SizeOf(typeof(System.Int32)) * BytesReturned));
+        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
 
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
         IntPtr lpBytesPtr = IntPtr.Zero;
@@ -672,7 +673,7 @@ namespace DsCamUpdater.Models
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
         IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem((Marshal.SizeOf(typeof(System.Int32)) * BytesReturned));
+        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
 
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
         IntPtr lpBytesPtr = IntPtr.Zero;
@@ -730,7 +731,7 @@ namespace DsCamUpdater.Models
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
         IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem((Marshal.SizeOf(typeof(System.Int32)) * BytesReturned));
+        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
 
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
         IntPtr lpBytesPtr = IntPtr.Zero;
@@ -786,8 +787,8 @@ namespace DsCamUpdater.Models
             st_CtrlAttribute.bCtrlDataMax = new byte[64];
             st_CtrlAttribute.bCtrlDataDef = new byte[64];
             st_CtrlAttribute.bCtrlDataRes = new byte[64];
-            byte[] buffC = new byte[(Marshal.SizeOf(typeof(USBInterfaceDef.st_CtrlAttributeInfo)))];
-            Marshal.Copy(lpTempBuff, buffC, 0, Marshal.SizeOf(typeof(USBInterfaceDef.st_CtrlAttributeInfo)));
+            byte[] buffC = new byte[RetSize];
+            Marshal.Copy(lpTempBuff, buffC, 0, (int)RetSize);
             st_CtrlAttribute.bCtrlDataInfo = buffC[0];
             for (int countA = 0; countA < dwLen; countA++)
             {
@@ -801,6 +802,7 @@ namespace DsCamUpdater.Models
             Marshal.FreeHGlobal(lpTempBuff);
             return true;
         }
+        Marshal.FreeHGlobal(lpTempBuff);
         return false;
     }
 
@@ -815,7 +817,7 @@ namespace DsCamUpdater.Models
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
         IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem((Marshal.SizeOf(typeof(System.Int32)) * BytesReturned));
+        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
 
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
         IntPtr lpBytesPtr = IntPtr.Zero;
@@ -884,7 +886,7 @@ namespace DsCamUpdater.Models
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
         IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem((Marshal.SizeOf(typeof(System.Int32)) * BytesReturned));
+        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
 
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
         IntPtr lpBytesPtr = IntPtr.Zero;
@@ -967,7 +969,7 @@ namespace DsCamUpdater.Models
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
         IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem((Marshal.SizeOf(typeof(System.Int32)) * BytesReturned));
+        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
 
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
         IntPtr lpBytesPtr = default(IntPtr);
@@ -1025,7 +1027,7 @@ namespace DsCamUpdater.Models
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
         IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem((Marshal.SizeOf(typeof(System.Int32)) * BytesReturned));
+        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
 
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
         IntPtr lpBytesPtr = IntPtr.Zero;
@@ -1087,7 +1089,7 @@ namespace DsCamUpdater.Models
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
         IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem((Marshal.SizeOf(typeof(System.Int32)) * BytesReturned));
+        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
 
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
         IntPtr lpBytesPtr = IntPtr.Zero;
@@ -1146,7 +1148,7 @@ namespace DsCamUpdater.Models
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
         IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem((Marshal.SizeOf(typeof(System.Int32)) * BytesReturned));
+        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
 
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
         IntPtr lpBytesPtr = IntPtr.Zero;
@@ -1205,7 +1207,7 @@ namespace DsCamUpdater.Models
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
         IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem((Marshal.SizeOf(typeof(System.Int32)) * BytesReturned));
+        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
 
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
         IntPtr lpBytesPtr = IntPtr.Zero;
@@ -1267,7 +1269,7 @@ namespace DsCamUpdater.Models
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
         IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem((Marshal.SizeOf(typeof(System.Int32)) * BytesReturned));
+        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
 
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
         IntPtr lpBytesPtr = IntPtr.Zero;
@@ -1329,7 +1331,7 @@ namespace DsCamUpdater.Models
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
         IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem((Marshal.SizeOf(typeof(System.Int32)) * BytesReturned));
+        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
 
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
         IntPtr lpBytesPtr = IntPtr.Zero;
@@ -1382,6 +1384,7 @@ namespace DsCamUpdater.Models
 
         uint paramSize = (uint)Marshal.SizeOf(typeof(USBInterfaceDef.st_TransSetCurrentParam));
         Result = this._SetTrans(gHandle, pOutPtr, paramSize, pTmp, (uint)(Marshal.SizeOf(typeof(byte))));
+        Marshal.FreeHGlobal(pOutPtr);
         if (Result == 0)
         {
             return true;
@@ -1400,7 +1403,7 @@ namespace DsCamUpdater.Models
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
         IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem((Marshal.SizeOf(typeof(System.Int32)) * BytesReturned));
+        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
 
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
         IntPtr lpBytesPtr = IntPtr.Zero;
@@ -1458,7 +1461,7 @@ namespace DsCamUpdater.Models
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
         IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem((Marshal.SizeOf(typeof(System.Int32)) * BytesReturned));
+        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
 
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
         IntPtr lpBytesPtr = IntPtr.Zero;
@@ -1521,7 +1524,7 @@ namespace DsCamUpdater.Models
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
         IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem((Marshal.SizeOf(typeof(System.Int32)) * BytesReturned));
+        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
 
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
         IntPtr lpBytesPtr = IntPtr.Zero;
@@ -1584,7 +1587,7 @@ namespace DsCamUpdater.Models
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
         IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem((Marshal.SizeOf(typeof(System.Int32)) * BytesReturned));
+        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
 
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
         IntPtr lpBytesPtr = IntPtr.Zero;
@@ -1643,7 +1646,7 @@ namespace DsCamUpdater.Models
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
         IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem((Marshal.SizeOf(typeof(System.Int32)) * BytesReturned));
+        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
 
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
         IntPtr lpBytesPtr = IntPtr.Zero;
@@ -1704,7 +1707,7 @@ namespace DsCamUpdater.Models
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
         IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem((Marshal.SizeOf(typeof(System.Int32)) * BytesReturned));
+        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
 
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
         IntPtr lpBytesPtr = IntPtr.Zero;
@@ -1813,7 +1816,7 @@ namespace DsCamUpdater.Models
         {
             bool bResult = this.ExDeviceIoControl(hDevice, dwIoControlCode,
                                                 lpInBuffer, (uint)nInBufferSize,
-                                                lpOutBuffer, (uint)nOutBufferSize,
+                                                lpOutBuffer, (uint)(ushort)nOutBufferSize,
                                                 nOverLapped);//DWORD BYTE
 
             if (bResult == false)
@@ -1934,11 +1937,12 @@ namespace DsCamUpdater.Models
         if ((bResult == false) && (lastError2 == USBInterfaceDef.ERROR_IO_PENDING))
         {
             bResult = USBInterfaceDef.GetOverlappedResult(hDevice,
-                                                        ref overlapped,
+                                                        pNumPtr,
                                                         lpBytesReturned,
                                                         true);
         }
         USBInterfaceDef.CloseHandle(overlapped.hEvent);			//EVENT → event を削除
+        Marshal.FreeHGlobal(pNumPtr);
         return bResult;
     }
     //----------------------
@@ -1976,7 +1980,7 @@ namespace DsCamUpdater.Models
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
         IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem((Marshal.SizeOf(typeof(System.Int32)) * BytesReturned));
+        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
 
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
         IntPtr lpBytesPtr = IntPtr.Zero;
@@ -2029,6 +2033,7 @@ namespace DsCamUpdater.Models
 
         uint paramSize = (uint)Marshal.SizeOf(typeof(USBInterfaceDef.st_SetUsbModeParam));
         Result = this._SetUsbMode(gHandle, pOutPtr, paramSize);
+        Marshal.FreeHGlobal(pOutPtr);
         if (Result == 0)
         {
             return true;
@@ -2046,7 +2051,7 @@ namespace DsCamUpdater.Models
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
         IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem((Marshal.SizeOf(typeof(System.Int32)) * BytesReturned));
+        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
 
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
         IntPtr lpBytesPtr = IntPtr.Zero;

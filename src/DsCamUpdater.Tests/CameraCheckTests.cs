@@ -21,6 +21,13 @@ namespace DsCamUpdater.Tests
                 Assert.Equal("0001234567", vm.SerialNo);
                 Assert.Equal("1.2.3.4", vm.FwVersion);
                 Assert.Equal("2.A.0.10", vm.FpgaVersion);
+
+                // the driver leaves the vendor read pending: its answer is read once it completes
+                WriteCurrent61(42, 0x01020305, 0x020A0011);
+                File.WriteAllText(Path.Combine(Device, "pending"), "");
+                vm.ConnectCamera();
+                Assert.Equal("0000000042", vm.SerialNo);
+                Assert.Equal("1.2.3.5", vm.FwVersion);
             });
         }
 
