@@ -29,6 +29,13 @@ namespace DsCamUpdater.Tests
                 Assert.Equal(AppParam.ECamType.DSFi3, AppParam.xmlParam.CamInfo.CamType);
                 Assert.Equal(new[] { "file02 fw.bin", "file15 fpga.bin" }, Entries());
 
+                // held by a reader that lets others only read, as a read-only file does: still read
+                using (new FileStream(IniPath, FileMode.Open, FileAccess.Read, FileShare.Read))
+                {
+                    AppParam.InitDefaultParam();
+                    Assert.True(AppParam.XmlLoadEnd);
+                }
+
                 // unreadable, then missing: the defaults stay
                 File.WriteAllText(IniPath, "<Param><CamInfo>");
                 AppParam.InitDefaultParam();

@@ -114,7 +114,7 @@ namespace DsCamUpdater.Models
             // XMLファイル読み込み
             try
             {
-                using (fs = new FileStream(m_filePath, FileMode.Open))
+                using (fs = new FileStream(m_filePath, FileMode.Open, FileAccess.Read))
                 {
                     serializer = new XmlSerializer(typeof(Param));
                     xmlParam = (Param)serializer.Deserialize(fs);
