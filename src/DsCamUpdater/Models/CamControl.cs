@@ -62,12 +62,12 @@ namespace DsCamUpdater.Models
 
             ret = m_Device.ReadVendor(bReq, bCs, wValue, wIndex, wLength, ref ucBuf);
 
-            Glb.st_LastErrorInfo.dwCamaraStatus = ucBuf[0];
-
             if (ret == false)
             {
                 return;
             }
+
+            Glb.st_LastErrorInfo.dwCamaraStatus = ucBuf[0];
 
             string strtemp = "";
         }

@@ -96,6 +96,7 @@ namespace DsCamUpdater.Models
                 blnRet = cUSB.GetVersion(ptrVersion);
                 if (!blnRet)
                 {
+                    Marshal.FreeHGlobal(ptrVersion);
                     //デバイスのクローズ
                     CloseDevice(false);
                     return (-1);
@@ -274,7 +275,7 @@ namespace DsCamUpdater.Models
 
 
                 //取得データ格納
-                Marshal.Copy(Glb.sDeviceRequest.pData, Data, 0, Glb.st_getRequestParam.wLength);
+                Marshal.Copy(Glb.sDeviceRequest.pData, Data, 0, wLength);
 
                 //メモリ解放
                 Marshal.FreeHGlobal(ptrGetRequestParam);

@@ -423,7 +423,7 @@ namespace DsCamUpdater.ViewModels
 
             if (camControl.GetConnectStatus())
             {
-                IsConnected = CheckConnectedCamera();
+                IsConnected = ret = CheckConnectedCamera();
             }
             else
             {
@@ -669,28 +669,35 @@ namespace DsCamUpdater.ViewModels
             byte[] buf = null;
             uint calcSum = 0;
 
-            using (FileStream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read))
+            try
             {
-                using (BinaryReader reader = new BinaryReader(stream))
+                using (FileStream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read))
                 {
-                    reader.ReadInt32();
-                    reader.ReadInt32();
-
-                    bufSize = reader.ReadInt32();
-                    fileSum = reader.ReadUInt32();
-
-                    buf = reader.ReadBytes(bufSize);
-
-                    for (int i = 0; i < bufSize / 4; i++)
+                    using (BinaryReader reader = new BinaryReader(stream))
                     {
-                        calcSum += BitConverter.ToUInt32(buf, 4 * i);
-                    }
+                        reader.ReadInt32();
+                        reader.ReadInt32();
 
-                    if(fileSum == calcSum)
-                    {
-                        ret = true;
+                        bufSize = reader.ReadInt32();
+                        fileSum = reader.ReadUInt32();
+
+                        buf = reader.ReadBytes(bufSize);
+
+                        for (int i = 0; i < bufSize / 4; i++)
+                        {
+                            calcSum += BitConverter.ToUInt32(buf, 4 * i);
+                        }
+
+                        if(fileSum == calcSum)
+                        {
+                            ret = true;
+                        }
                     }
                 }
+            }
+            catch
+            {
+                // a file shorter than its header says is invalid
             }
             return ret;
         }
