@@ -1,6 +1,6 @@
 /*
  * Camera stand-in (not the vendor's driver): a small library, built as libsetupapi.so, that answers
- * the Win32 calls which DsCamUpdater declares in src/Controllers/USBInterfaceDef.cs as the camera's
+ * the Win32 calls which DsCamUpdater declares in src/DsCamUpdater/Models/USBInterfaceDef.cs as the camera's
  * USB driver would, so that the program's own code runs on a machine without the camera or Windows.
  * Exports setupapi's SetupDiGetClassDevsW, SetupDiEnumDeviceInterfaces, SetupDiGetDeviceInterfaceDetailW,
  * SetupDiDestroyDeviceInfoList, and kernel32's CreateFileW, CloseHandle, GetLastError, DeviceIoControl,
