@@ -59,7 +59,7 @@ namespace DsCamUpdater.Models
                 return new IntPtr(-1);
             }
             USBInterfaceDef.SP_DEVICE_INTERFACE_DATA ifData = new USBInterfaceDef.SP_DEVICE_INTERFACE_DATA();
-            ifData.cbSize = (int)Marshal.SizeOf(typeof(USBInterfaceDef.SP_DEVICE_INTERFACE_DATA));
+            ifData.cbSize = Marshal.SizeOf(typeof(USBInterfaceDef.SP_DEVICE_INTERFACE_DATA));
             ///接続デバイスの取得
 
             bool bResult = USBInterfaceDef.SetupDiEnumDeviceInterfaces(hDevInfo, IntPtr.Zero, ref this.ClassGuid, instance, ref ifData);
@@ -88,11 +88,11 @@ namespace DsCamUpdater.Models
             ///デバイスアクセスでオブジェクトを取得
             if (bOverLapped == true)
             {
-                handle = USBInterfaceDef.CreateFileW(ifDetail.DevicePath.ToString(), 0xc0000000, 3, IntPtr.Zero, 3, 0x40000000, IntPtr.Zero);
+                handle = USBInterfaceDef.CreateFileW(ifDetail.DevicePath, 0xc0000000, 3, IntPtr.Zero, 3, 0x40000000, IntPtr.Zero);
             }
             else
             {
-                handle = USBInterfaceDef.CreateFileW(ifDetail.DevicePath.ToString(), 0xc0000000, 3, IntPtr.Zero, 3, 0, IntPtr.Zero);
+                handle = USBInterfaceDef.CreateFileW(ifDetail.DevicePath, 0xc0000000, 3, IntPtr.Zero, 3, 0, IntPtr.Zero);
             }
 
             ///デバイスリスト削除
@@ -146,7 +146,6 @@ namespace DsCamUpdater.Models
 
         public long GetDeviceCount()
         {
-            IntPtr Handle = new IntPtr(-1);
             uint Flag = USBInterfaceDef.DIGCF_DEVICEINTERFACE | USBInterfaceDef.DIGCF_PRESENT;
             IntPtr hDevInfo = USBInterfaceDef.SetupDiGetClassDevs(ref this.ClassGuid, IntPtr.Zero, IntPtr.Zero, Flag);
             if (hDevInfo == new IntPtr(-1))
@@ -154,7 +153,7 @@ namespace DsCamUpdater.Models
                 return 0;
             }
             USBInterfaceDef.SP_DEVICE_INTERFACE_DATA ifData = new USBInterfaceDef.SP_DEVICE_INTERFACE_DATA();
-            ifData.cbSize = (int)Marshal.SizeOf(typeof(USBInterfaceDef.SP_DEVICE_INTERFACE_DATA));
+            ifData.cbSize = Marshal.SizeOf(typeof(USBInterfaceDef.SP_DEVICE_INTERFACE_DATA));
             uint k = 0;
 
             bool bResult;
@@ -195,18 +194,16 @@ namespace DsCamUpdater.Models
             //     デフォルト用
             //----------------------         
             // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-            IntPtr lpOverlapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-            lpOverlapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
-
             // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
-            IntPtr lpBytesPtr = IntPtr.Zero;
+            IntPtr lpBytesReturned = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
+
             uint dwIoControlCode = this.CTL_CODE(0x22, 0, 0, 0);           //IOCTL_Set_TimeOut_Info
             if (hDevice != new IntPtr(-1))
             {
                 bool result = this.ExDeviceIoControl(hDevice, dwIoControlCode,
                                                     lpInBuffer, dwInBuffSize,
-                                                    lpBytesPtr, 0,
-                                                    lpOverlapped);//st_TimeOutInfo
+                                                    IntPtr.Zero, 0,
+                                                    lpBytesReturned);//st_TimeOutInfo
                 if (result == false)
                 {
                     myResult = USBInterfaceDef.GetLastError();
@@ -220,7 +217,7 @@ namespace DsCamUpdater.Models
             {
                 myResult = 0x06;
             }
-            Marshal.FreeCoTaskMem(lpOverlapped);
+            Marshal.FreeCoTaskMem(lpBytesReturned);
             //確保した領域を開放
             return myResult;
         }
@@ -267,11 +264,9 @@ namespace DsCamUpdater.Models
             //     デフォルト用
             //----------------------         
             // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-            IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-            nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
-
             // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
-            IntPtr lpBytesPtr = IntPtr.Zero;
+            IntPtr lpBytesReturned = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
+
             uint dwIoControlCode = this.CTL_CODE(0x22, 25, 0, 0);           //IOCTL_GET_LAST_ERROR
 
             if (hDevice != new IntPtr(-1))
@@ -279,7 +274,7 @@ namespace DsCamUpdater.Models
                 bool bResult = this.ExDeviceIoControl(hDevice, dwIoControlCode,
                                                     IntPtr.Zero, 0,
                                                     lpOutBuffer, nOutInBuffSize,
-                                                    nOverLapped);//st_LastErrorInfo
+                                                    lpBytesReturned);//st_LastErrorInfo
 
                 if (bResult == false)
                 {
@@ -295,7 +290,7 @@ namespace DsCamUpdater.Models
                 Result = 0x06;
             }
 
-            Marshal.FreeCoTaskMem(nOverLapped);             //確保した領域を開放
+            Marshal.FreeCoTaskMem(lpBytesReturned);             //確保した領域を開放
             return Result;
         }
         //----------------------
@@ -323,11 +318,9 @@ namespace DsCamUpdater.Models
         //     デフォルト用
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
-
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
-        IntPtr lpBytesPtr = IntPtr.Zero;
+        IntPtr lpBytesReturned = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
+
         uint dwIoControlCode = this.CTL_CODE(0x22, 1, 0, 0);           //IOCTL_GET_CTRL_CUR_EVENT
 
         if (hDevice != new IntPtr(-1))
@@ -335,7 +328,7 @@ namespace DsCamUpdater.Models
             bool bResult = this.ExDeviceIoControl(hDevice, dwIoControlCode,
                                                 IntPtr.Zero, 0,
                                                 lpOutBuffer, nOutInBuffSize,
-                                                nOverLapped);//st_CtrlCurEventInfo
+                                                lpBytesReturned);//st_CtrlCurEventInfo
 
             if (bResult == false)
             {
@@ -352,7 +345,7 @@ namespace DsCamUpdater.Models
             Result = 0x06;
         }
 
-        Marshal.FreeCoTaskMem(nOverLapped);//確保した領域を開放
+        Marshal.FreeCoTaskMem(lpBytesReturned);//確保した領域を開放
         return Result;
     }
     //----------------------
@@ -382,11 +375,9 @@ namespace DsCamUpdater.Models
         //     デフォルト用
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
-
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
-        IntPtr lpBytesPtr = IntPtr.Zero;
+        IntPtr lpBytesReturned = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
+
         uint dwIoControlCode = this.CTL_CODE(0x22, 2, 0, 0);           //IOCTL_GET_CTRL_SIGNAL_EVENT
 
         if (hDevice != new IntPtr(-1))
@@ -394,7 +385,7 @@ namespace DsCamUpdater.Models
             bool bResult = this.ExDeviceIoControl(hDevice, dwIoControlCode,
                                                 IntPtr.Zero, 0,
                                                 lpOutBuffer, nOutInBuffSize,
-                                                nOverLapped);//st_CtrlSignalEventInfo
+                                                lpBytesReturned);//st_CtrlSignalEventInfo
 
             if (bResult == false)
             {
@@ -411,7 +402,7 @@ namespace DsCamUpdater.Models
             Result = 0x06;
         }
 
-        Marshal.FreeCoTaskMem(nOverLapped);//確保した領域を開放
+        Marshal.FreeCoTaskMem(lpBytesReturned);//確保した領域を開放
         return Result;
     }
     //----------------------
@@ -441,11 +432,9 @@ namespace DsCamUpdater.Models
         //     デフォルト用
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
-
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
-        IntPtr lpBytesPtr = IntPtr.Zero;
+        IntPtr lpBytesReturned = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
+
         uint dwIoControlCode = this.CTL_CODE(0x22, 3, 0, 0);           //IOCTL_GET_TRAN_ERROR_EVENT
 
         if (hDevice != new IntPtr(-1))
@@ -453,7 +442,7 @@ namespace DsCamUpdater.Models
             bool bResult = this.ExDeviceIoControl(hDevice, dwIoControlCode,
                                                 IntPtr.Zero, 0,
                                                 lpOutBuffer, nOutInBuffSize,
-                                                nOverLapped);//st_CtrlSignalEventInfo
+                                                lpBytesReturned);//st_CtrlSignalEventInfo
 
             if (bResult == false)
             {
@@ -470,7 +459,7 @@ namespace DsCamUpdater.Models
             Result = 0x06;
         }
 
-        Marshal.FreeCoTaskMem(nOverLapped);//確保した領域を開放
+        Marshal.FreeCoTaskMem(lpBytesReturned);//確保した領域を開放
         return Result;
     }
     //----------------------
@@ -499,11 +488,9 @@ namespace DsCamUpdater.Models
         //     デフォルト用
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
-
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
-        IntPtr lpBytesPtr = IntPtr.Zero;
+        IntPtr lpBytesReturned = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
+
         uint dwIoControlCode = this.CTL_CODE(0x22, 4, 0, 0);           //IOCTL_GET_IMAGE_RECV_EVENT
 
         if (hDevice != new IntPtr(-1))
@@ -511,7 +498,7 @@ namespace DsCamUpdater.Models
             bool bResult = this.ExDeviceIoControl(hDevice, dwIoControlCode,
                                                 IntPtr.Zero, 0,
                                                 lpOutBuffer, nOutInBuffSize,
-                                                nOverLapped);//st_ImageRecvEvent
+                                                lpBytesReturned);//st_ImageRecvEvent
 
             if (bResult == false)
             {
@@ -527,7 +514,7 @@ namespace DsCamUpdater.Models
             Result = 0x06;
         }
 
-        Marshal.FreeCoTaskMem(nOverLapped);//確保した領域を開放
+        Marshal.FreeCoTaskMem(lpBytesReturned);//確保した領域を開放
         return Result;
     }
     //----------------------
@@ -556,11 +543,9 @@ namespace DsCamUpdater.Models
         //     デフォルト用
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
-
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
-        IntPtr lpBytesPtr = IntPtr.Zero;
+        IntPtr lpBytesReturned = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
+
         uint dwIoControlCode = this.CTL_CODE(0x22, 5, 0, 0);           //IOCTL_GET_TRANSSIZE_ERR_EVENT
 
         if (hDevice != new IntPtr(-1))
@@ -568,7 +553,7 @@ namespace DsCamUpdater.Models
             bool bResult = this.ExDeviceIoControl(hDevice, dwIoControlCode,
                                                 IntPtr.Zero, 0,
                                                 lpOutBuffer, nOutInBuffSize,
-                                                nOverLapped);//st_TransSizeErrorEvent
+                                                lpBytesReturned);//st_TransSizeErrorEvent
 
             if (bResult == false)
             {
@@ -585,7 +570,7 @@ namespace DsCamUpdater.Models
             Result = 0x06;
         }
 
-        Marshal.FreeCoTaskMem(nOverLapped);//確保した領域を開放
+        Marshal.FreeCoTaskMem(lpBytesReturned);//確保した領域を開放
         return Result;
     }
     //----------------------
@@ -614,11 +599,9 @@ namespace DsCamUpdater.Models
         //     デフォルト用
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
-
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
-        IntPtr lpBytesPtr = IntPtr.Zero;
+        IntPtr lpBytesReturned = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
+
         uint dwIoControlCode = this.CTL_CODE(0x22, 33, 0, 0);           //IOCTL_GET_BUS_RESET_EVENT
 
         if (hDevice != new IntPtr(-1))
@@ -626,7 +609,7 @@ namespace DsCamUpdater.Models
             bool bResult = this.ExDeviceIoControl(hDevice, dwIoControlCode,
                                                 IntPtr.Zero, 0,
                                                 lpOutBuffer, nOutInBuffSize,
-                                                nOverLapped);//ResetCompleteEventInfo
+                                                lpBytesReturned);//ResetCompleteEventInfo
 
             if (bResult == false)
             {
@@ -643,7 +626,7 @@ namespace DsCamUpdater.Models
             Result = 0x06;
         }
 
-        Marshal.FreeCoTaskMem(nOverLapped);//確保した領域を開放
+        Marshal.FreeCoTaskMem(lpBytesReturned);//確保した領域を開放
         return Result;
     }
     //----------------------
@@ -672,11 +655,9 @@ namespace DsCamUpdater.Models
         //     デフォルト用
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
-
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
-        IntPtr lpBytesPtr = IntPtr.Zero;
+        IntPtr lpBytesReturned = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
+
         uint dwIoControlCode = this.CTL_CODE(0x22, 26, 0, 0);           //IOCTL_GET_VERSION
 
         if (hDevice != new IntPtr(-1))
@@ -684,7 +665,7 @@ namespace DsCamUpdater.Models
             bool bResult = this.ExDeviceIoControl(hDevice, dwIoControlCode,
                                                 IntPtr.Zero, 0,
                                                 lpOutBuffer, nOutInBuffSize,
-                                                nOverLapped);//st_Version
+                                                lpBytesReturned);//st_Version
 
             if (bResult == false)
             {
@@ -701,7 +682,7 @@ namespace DsCamUpdater.Models
         }
 
         //確保した領域を開放
-        Marshal.FreeCoTaskMem(nOverLapped);
+        Marshal.FreeCoTaskMem(lpBytesReturned);
         return Result;
     }
     //----------------------
@@ -730,11 +711,9 @@ namespace DsCamUpdater.Models
         //     デフォルト用
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
-
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
-        IntPtr lpBytesPtr = IntPtr.Zero;
+        IntPtr lpBytesReturned = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
+
         uint dwIoControlCode = this.CTL_CODE(0x22, 6, 0, 0);           //IOCTL_GET_CTRL_SUPPORT
 
         if (hDevice != new IntPtr(-1))
@@ -742,7 +721,7 @@ namespace DsCamUpdater.Models
             bool bResult = this.ExDeviceIoControl(hDevice, dwIoControlCode,
                                                 IntPtr.Zero, 0,
                                                 lpOutBuffer, nOutInBuffSize,
-                                                nOverLapped);//st_GetCtrlSupport
+                                                lpBytesReturned);//st_GetCtrlSupport
 
             if (bResult == false)
             {
@@ -760,7 +739,7 @@ namespace DsCamUpdater.Models
         }
 
         //確保した領域を開放
-        Marshal.FreeCoTaskMem(nOverLapped);
+        Marshal.FreeCoTaskMem(lpBytesReturned);
         return Result;
     }
     //----------------------
@@ -772,7 +751,6 @@ namespace DsCamUpdater.Models
         IntPtr lpTempBuff = Marshal.AllocHGlobal((int)RetSize);
 
         long Result = 0;
-        uint nOutBufferSize = (uint)(Marshal.SizeOf(typeof(USBInterfaceDef.st_CtrlAttributeInfo)));
 
         Result = this._GetCtrlAttribute(gHandle, eCtrlSelector,
                                         (uint)Marshal.SizeOf(typeof(byte)),		//入力バッファのサイズ
@@ -816,11 +794,9 @@ namespace DsCamUpdater.Models
         //     デフォルト用
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
-
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
-        IntPtr lpBytesPtr = IntPtr.Zero;
+        IntPtr lpBytesReturned = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
+
         uint dwIoControlCode = this.CTL_CODE(0x22, 7, 0, 0);           //IOCTL_GET_CTRL_ATTRIBUTE
 
         if (hDevice != new IntPtr(-1))
@@ -828,7 +804,7 @@ namespace DsCamUpdater.Models
             bool bResult = this.ExDeviceIoControl(hDevice, dwIoControlCode,
                                                 lpInBuffer, nInBufferSize,
                                                 lpOutBuffer, nOutInBuffSize,
-                                                nOverLapped);//st_CtrlAttribute
+                                                lpBytesReturned);//st_CtrlAttribute
 
             if (bResult == false)
             {
@@ -846,7 +822,7 @@ namespace DsCamUpdater.Models
         }
 
         //確保した領域を開放
-        Marshal.FreeCoTaskMem(nOverLapped);
+        Marshal.FreeCoTaskMem(lpBytesReturned);
         return Result;
     }
     //----------------------
@@ -885,11 +861,9 @@ namespace DsCamUpdater.Models
         //     デフォルト用
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
-
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
-        IntPtr lpBytesPtr = IntPtr.Zero;
+        IntPtr lpBytesReturned = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
+
         uint dwIoControlCode = this.CTL_CODE(0x22, 8, 0, 0);           //IOCTL_GET_CTRL_CURRENT
 
         if (hDevice != new IntPtr(-1))
@@ -897,7 +871,7 @@ namespace DsCamUpdater.Models
             bool bResult = this.ExDeviceIoControl(hDevice, dwIoControlCode,
                                                 lpInBuffer, nInBufferSize,
                                                 lpOutBuffer, nOutInBuffSize,
-                                                nOverLapped);//st_CtrlCurrent
+                                                lpBytesReturned);//st_CtrlCurrent
 
             if (bResult == false)
             {
@@ -913,7 +887,7 @@ namespace DsCamUpdater.Models
             Result = 0x06;
         }
 
-        Marshal.FreeCoTaskMem(nOverLapped);			//確保した領域を開放
+        Marshal.FreeCoTaskMem(lpBytesReturned);			//確保した領域を開放
         return Result;
     }
     /// <summary>
@@ -930,10 +904,10 @@ namespace DsCamUpdater.Models
 
         Marshal.StructureToPtr(st_CtrlCurrentPrm, lpTempPtr, false);
 
-        int lpBufferSize = 3;		//3 Byte
+        int nBufferSize = 3;		//3 Byte
 
         byte[] buffA = new byte[TempSize];
-        Marshal.Copy(lpTempPtr, buffA, 0, lpBufferSize);
+        Marshal.Copy(lpTempPtr, buffA, 0, nBufferSize);
 
         byte[] buffB = new byte[(int)(dwSize)];
         Marshal.Copy(st_CtrlCurrentPrm.pCtrlData, buffB, 0, (int)(dwSize));
@@ -968,19 +942,17 @@ namespace DsCamUpdater.Models
         //     デフォルト用
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
-
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
-        IntPtr lpBytesPtr = default(IntPtr);
+        IntPtr lpBytesReturned = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
+
         uint dwIoControlCode = this.CTL_CODE(0x22, 9, 0, 0);           //IOCTL_SET_CTRL_CURRENT
 
         if (hDevice != new IntPtr(-1))
         {
             bool bResult = this.ExDeviceIoControl(hDevice, dwIoControlCode,
                                                 lpInBuffer, dwInBuffSize,
-                                                lpBytesPtr, 0,
-                                                nOverLapped);
+                                                IntPtr.Zero, 0,
+                                                lpBytesReturned);
 
             if (bResult == false)
             {
@@ -997,7 +969,7 @@ namespace DsCamUpdater.Models
         }
 
         //確保した領域を開放
-        Marshal.FreeCoTaskMem(nOverLapped);
+        Marshal.FreeCoTaskMem(lpBytesReturned);
         return Result;
     }
     //----------------------
@@ -1026,11 +998,9 @@ namespace DsCamUpdater.Models
         //     デフォルト用
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
-
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
-        IntPtr lpBytesPtr = IntPtr.Zero;
+        IntPtr lpBytesReturned = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
+
         uint dwIoControlCode = this.CTL_CODE(0x22, 10, 0, 0);           //IOCTL_GET_IMAGE_SUPPORT
 
         if (hDevice != new IntPtr(-1))
@@ -1038,7 +1008,7 @@ namespace DsCamUpdater.Models
             bool bResult = this.ExDeviceIoControl(hDevice, dwIoControlCode,
                                                 IntPtr.Zero, 0,
                                                 lpOutBuffer, nOutInBuffSize,
-                                                nOverLapped);//st_ImageSupportInfo			//USBドライバ呼び出し
+                                                lpBytesReturned);//st_ImageSupportInfo			//USBドライバ呼び出し
 
             if (bResult == false)
             {
@@ -1054,7 +1024,7 @@ namespace DsCamUpdater.Models
             Result = 0x06;
         }
 
-        Marshal.FreeCoTaskMem(nOverLapped);//確保した領域を開放
+        Marshal.FreeCoTaskMem(lpBytesReturned);//確保した領域を開放
         return Result;
     }
     //----------------------
@@ -1064,11 +1034,9 @@ namespace DsCamUpdater.Models
     {
         long Result = 0;
 
-        uint nOutBufferSize = (uint)(Marshal.SizeOf(typeof(USBInterfaceDef.st_ImageSupportInfo)));
-
-        Result = this._GetImageAttribute(gHandle, (IntPtr)pImageAttributeParam,
+        Result = this._GetImageAttribute(gHandle, pImageAttributeParam,
                                         (uint)(Marshal.SizeOf(typeof(USBInterfaceDef.st_ImageAttributeParam))),
-                                        (IntPtr)pImageAttributeInfo,
+                                        pImageAttributeInfo,
                                         (uint)(Marshal.SizeOf(typeof(USBInterfaceDef.st_ImageAttributeInfo))));
 
         if (Result == 0)
@@ -1088,11 +1056,9 @@ namespace DsCamUpdater.Models
         //     デフォルト用
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
-
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
-        IntPtr lpBytesPtr = IntPtr.Zero;
+        IntPtr lpBytesReturned = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
+
         uint dwIoControlCode = this.CTL_CODE(0x22, 11, 0, 0);           //IOCTL_GET_IMAGE_ATTRIBUTE
 
         if (hDevice != new IntPtr(-1))
@@ -1100,7 +1066,7 @@ namespace DsCamUpdater.Models
             bool bResult = this.ExDeviceIoControl(hDevice, dwIoControlCode,
                                                 lpInBuffer, nInBufferSize,
                                                 lpOutBuffer, nOutInBuffSize,
-                                                nOverLapped);//st_ImageAttributeInfo
+                                                lpBytesReturned);//st_ImageAttributeInfo
 
             if (bResult == false)
             {
@@ -1117,7 +1083,7 @@ namespace DsCamUpdater.Models
         }
 
         //確保した領域を開放
-        Marshal.FreeCoTaskMem(nOverLapped);
+        Marshal.FreeCoTaskMem(lpBytesReturned);
         return Result;
     }
     //----------------------
@@ -1147,11 +1113,9 @@ namespace DsCamUpdater.Models
         //     デフォルト用
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
-
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
-        IntPtr lpBytesPtr = IntPtr.Zero;
+        IntPtr lpBytesReturned = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
+
         uint dwIoControlCode = this.CTL_CODE(0x22, 12, 0, 0);           //IOCTL_GET_IMAGE_CURRENT
 
         if (hDevice != new IntPtr(-1))
@@ -1159,7 +1123,7 @@ namespace DsCamUpdater.Models
             bool bResult = this.ExDeviceIoControl(hDevice, dwIoControlCode,
                                                 IntPtr.Zero, 0,
                                                 lpOutBuffer, nOutInBuffSize,
-                                                nOverLapped);//st_ImageCurrentInfo
+                                                lpBytesReturned);//st_ImageCurrentInfo
 
             if (bResult == false)
             {
@@ -1175,7 +1139,7 @@ namespace DsCamUpdater.Models
             Result = 0x06;
         }
 
-        Marshal.FreeCoTaskMem(nOverLapped);//確保した領域を開放
+        Marshal.FreeCoTaskMem(lpBytesReturned);//確保した領域を開放
         return Result;
     }
     //----------------------
@@ -1185,10 +1149,10 @@ namespace DsCamUpdater.Models
     {
         long Result = 0;
 
-        uint lpInBuffer = (uint)(Marshal.SizeOf(typeof(USBInterfaceDef.st_ImageTransferParam)));
-        uint lpOutBuffer = (uint)(Marshal.SizeOf(typeof(USBInterfaceDef.st_ImageTransferInfo)));
+        uint nInBufferSize = (uint)(Marshal.SizeOf(typeof(USBInterfaceDef.st_ImageTransferParam)));
+        uint nOutBufferSize = (uint)(Marshal.SizeOf(typeof(USBInterfaceDef.st_ImageTransferInfo)));
 
-        Result = this._GetImageTransfer(gHandle, pImageTransferParam, lpInBuffer, pImageTransferInfo, lpOutBuffer);         //USBドライバ呼び出し
+        Result = this._GetImageTransfer(gHandle, pImageTransferParam, nInBufferSize, pImageTransferInfo, nOutBufferSize);         //USBドライバ呼び出し
 
         if (Result == 0)
         {
@@ -1206,11 +1170,9 @@ namespace DsCamUpdater.Models
         //     デフォルト用
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
-
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
-        IntPtr lpBytesPtr = IntPtr.Zero;
+        IntPtr lpBytesReturned = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
+
         uint dwIoControlCode = this.CTL_CODE(0x22, 13, 0, 0);           //IOCTL_GET_IMAGE_TRANSFER
 
         if (hDevice != new IntPtr(-1))
@@ -1218,7 +1180,7 @@ namespace DsCamUpdater.Models
             bool bResult = this.ExDeviceIoControl(hDevice, dwIoControlCode,
                                                 lpInBuffer, nInBufferSize,
                                                 lpOutBuffer, nOutInBuffSize,
-                                                nOverLapped);//st_ImageTransferInfo
+                                                lpBytesReturned);//st_ImageTransferInfo
 
             if (bResult == false)
             {
@@ -1235,7 +1197,7 @@ namespace DsCamUpdater.Models
             Result = 0x06;
         }
 
-        Marshal.FreeCoTaskMem(nOverLapped);//確保した領域を開放
+        Marshal.FreeCoTaskMem(lpBytesReturned);//確保した領域を開放
         return Result;
     }
     //----------------------
@@ -1246,10 +1208,10 @@ namespace DsCamUpdater.Models
         long Result = 0;
 
         uint paramSize = (uint)Marshal.SizeOf(typeof(USBInterfaceDef.st_SetImageCurrentParam));
-        uint lpOutBuffer = (uint)(Marshal.SizeOf(typeof(USBInterfaceDef.st_ImageTransferInfo)));
+        uint nOutBufferSize = (uint)(Marshal.SizeOf(typeof(USBInterfaceDef.st_ImageTransferInfo)));
 
 
-        Result = this._SetImageCurrent(gHandle, pSetImageCurrentParam, paramSize, pImageTransferInfo, lpOutBuffer);
+        Result = this._SetImageCurrent(gHandle, pSetImageCurrentParam, paramSize, pImageTransferInfo, nOutBufferSize);
 
         if (Result == 0)
         {
@@ -1268,11 +1230,9 @@ namespace DsCamUpdater.Models
         //     デフォルト用
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
-
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
-        IntPtr lpBytesPtr = IntPtr.Zero;
+        IntPtr lpBytesReturned = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
+
         uint dwIoControlCode = this.CTL_CODE(0x22, 14, 0, 0);           //IOCTL_SET_IMAGE_CURRENT
 
         if (hDevice != new IntPtr(-1))
@@ -1280,7 +1240,7 @@ namespace DsCamUpdater.Models
             bool bResult = this.ExDeviceIoControl(hDevice, dwIoControlCode,
                                                 lpInBuffer, nInBufferSize,
                                                 lpOutBuffer, nOutInBuffSize,
-                                                nOverLapped);
+                                                lpBytesReturned);
 
             if (bResult == false)
             {
@@ -1297,7 +1257,7 @@ namespace DsCamUpdater.Models
             Result = 0x06;
         }
 
-        Marshal.FreeCoTaskMem(nOverLapped);//確保した領域を開放
+        Marshal.FreeCoTaskMem(lpBytesReturned);//確保した領域を開放
         return Result;
     }
     //----------------------
@@ -1306,7 +1266,6 @@ namespace DsCamUpdater.Models
     public bool GetTrans(IntPtr pTransGetCurrentParam, IntPtr pTransGetCurrentInfo)
     {
         long Result = 0;
-        uint paramSize = (uint)Marshal.SizeOf(typeof(USBInterfaceDef.st_SetImageCurrentParam));
 
         Result = this._GetTrans(gHandle, pTransGetCurrentParam,
                                 (uint)(Marshal.SizeOf(typeof(USBInterfaceDef.st_TransGetCurrentParam))),
@@ -1330,11 +1289,9 @@ namespace DsCamUpdater.Models
         //     デフォルト用
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
-
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
-        IntPtr lpBytesPtr = IntPtr.Zero;
+        IntPtr lpBytesReturned = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
+
         uint dwIoControlCode = this.CTL_CODE(0x22, 15, 0, 0);           //IOCTL_GET_TRANS
 
 
@@ -1343,7 +1300,7 @@ namespace DsCamUpdater.Models
             bool bResult = this.ExDeviceIoControl(hDevice, dwIoControlCode,
                                                 lpInBuffer, nInBufferSize,
                                                 lpOutBuffer, nOutInBuffSize,
-                                                nOverLapped);
+                                                lpBytesReturned);
 
             if (bResult == false)
             {
@@ -1359,14 +1316,14 @@ namespace DsCamUpdater.Models
             Result = 0x06;
         }
 
-        Marshal.FreeCoTaskMem(nOverLapped);//確保した領域を開放
+        Marshal.FreeCoTaskMem(lpBytesReturned);//確保した領域を開放
         return Result;
     }
 
     public bool SetTrans(int TRANSSTS_FLG)
     {
         byte bTmp = 0x00;
-        IntPtr pTmp = new IntPtr(bTmp);
+        IntPtr pTmp;
         long Result = 0;
         unsafe
         {
@@ -1402,11 +1359,9 @@ namespace DsCamUpdater.Models
         //     デフォルト用
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
-
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
-        IntPtr lpBytesPtr = IntPtr.Zero;
+        IntPtr lpBytesReturned = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
+
         uint dwIoControlCode = this.CTL_CODE(0x22, 16, 0, 0);           //IOCTL_SET_TRANS
 
         if (hDevice != new IntPtr(-1))
@@ -1414,7 +1369,7 @@ namespace DsCamUpdater.Models
             bool bResult = this.ExDeviceIoControl(hDevice, dwIoControlCode,
                                                 lpInBuffer, nInBufferSize,
                                                 lpOutBuffer, nOutInBuffSize,
-                                                nOverLapped);
+                                                lpBytesReturned);
 
             if (bResult == false)
             {
@@ -1430,7 +1385,7 @@ namespace DsCamUpdater.Models
             Result = 0x06;
         }
 
-        Marshal.FreeCoTaskMem(nOverLapped);//確保した領域を開放
+        Marshal.FreeCoTaskMem(lpBytesReturned);//確保した領域を開放
         return Result;
     }
     //----------------------
@@ -1460,20 +1415,17 @@ namespace DsCamUpdater.Models
         //     デフォルト用
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
-
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
-        IntPtr lpBytesPtr = IntPtr.Zero;
+        IntPtr lpBytesReturned = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
+
         uint dwIoControlCode = this.CTL_CODE(0x22, 17, 0, 0);           //IOCTL_GET_SYSTEM_SUPPORT
-        IntPtr lpSysSupport = IntPtr.Zero;
 
         if (hDevice != new IntPtr(-1))
         {
             bool bResult = this.ExDeviceIoControl(hDevice, dwIoControlCode,
-                                                lpSysSupport, 0,
+                                                IntPtr.Zero, 0,
                                                 lpOutBuffer, nOutInBuffSize,
-                                                nOverLapped);
+                                                lpBytesReturned);
 
             if (bResult == false)
             {
@@ -1489,7 +1441,7 @@ namespace DsCamUpdater.Models
             Result = 0x06;
         }
 
-        Marshal.FreeCoTaskMem(nOverLapped);//確保した領域を開放
+        Marshal.FreeCoTaskMem(lpBytesReturned);//確保した領域を開放
         return Result;
     }
     //----------------------
@@ -1499,13 +1451,13 @@ namespace DsCamUpdater.Models
     {
         long Result = 0;
 
-        uint ret_size = (uint)Marshal.SizeOf(typeof(System.Byte));
-        uint ret_size2 = (uint)Marshal.SizeOf(typeof(System.UInt32));
+        uint nInBufferSize = (uint)Marshal.SizeOf(typeof(System.Byte));
+        uint nOutBufferSize = (uint)Marshal.SizeOf(typeof(System.UInt32));
 
         int* pNum = &eSelector;
         IntPtr pTmp = (IntPtr)pNum;
 
-        Result = this._GetSystemDataSize(gHandle, pTmp, ret_size, pDataSize, ret_size2);
+        Result = this._GetSystemDataSize(gHandle, pTmp, nInBufferSize, pDataSize, nOutBufferSize);
         if (Result == 0)
         {
             return true;
@@ -1523,11 +1475,9 @@ namespace DsCamUpdater.Models
         //     デフォルト用
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
-
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
-        IntPtr lpBytesPtr = IntPtr.Zero;
+        IntPtr lpBytesReturned = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
+
         uint dwIoControlCode = this.CTL_CODE(0x22, 18, 0, 0);           //IOCTL_GET_SYSTEMDATA_SIZE
 
 
@@ -1536,7 +1486,7 @@ namespace DsCamUpdater.Models
             bool bResult = this.ExDeviceIoControl(hDevice, dwIoControlCode,
                                                 lpInBuffer, nInBufferSize,
                                                 lpOutBuffer, nOutInBuffSize,
-                                                nOverLapped);
+                                                lpBytesReturned);
 
             if (bResult == false)
             {
@@ -1552,7 +1502,7 @@ namespace DsCamUpdater.Models
             Result = 0x06;
         }
 
-        Marshal.FreeCoTaskMem(nOverLapped);//確保した領域を開放
+        Marshal.FreeCoTaskMem(lpBytesReturned);//確保した領域を開放
         return Result;
     }
     //----------------------
@@ -1562,13 +1512,13 @@ namespace DsCamUpdater.Models
     {
         long Result = 0;
 
-        uint ret_size = (uint)Marshal.SizeOf(typeof(USBInterfaceDef.st_GetSystemDataParam));
-        uint ret_size2 = (uint)Marshal.SizeOf(typeof(System.UInt32));
+        uint nInBufferSize = (uint)Marshal.SizeOf(typeof(USBInterfaceDef.st_GetSystemDataParam));
+        uint nOutBufferSize = (uint)Marshal.SizeOf(typeof(System.UInt32));
 
         uint* pNum = &dwSystemDataSize;
         IntPtr pTmp = (IntPtr)pNum;
 
-        Result = this._GetSystemData(gHandle, pGetSysDataPrm, ret_size, pTmp, ret_size2);
+        Result = this._GetSystemData(gHandle, pGetSysDataPrm, nInBufferSize, pTmp, nOutBufferSize);
         if (Result == 0)
         {
             return true;
@@ -1586,11 +1536,9 @@ namespace DsCamUpdater.Models
         //     デフォルト用
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
-
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
-        IntPtr lpBytesPtr = IntPtr.Zero;
+        IntPtr lpBytesReturned = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
+
         uint dwIoControlCode = this.CTL_CODE(0x22, 19, 0, 0);           //IOCTL_GET_SYSTEM_DATA
 
 
@@ -1600,7 +1548,7 @@ namespace DsCamUpdater.Models
             bool bResult = this.ExDeviceIoControl(hDevice, dwIoControlCode,
                                                 lpInBuffer, nInBufferSize,
                                                 lpOutBuffer, nOutInBuffSize,
-                                                nOverLapped);
+                                                lpBytesReturned);
 
             if (bResult == false)
             {
@@ -1616,7 +1564,7 @@ namespace DsCamUpdater.Models
             Result = 0x06;
         }
 
-        Marshal.FreeCoTaskMem(nOverLapped);//確保した領域を開放
+        Marshal.FreeCoTaskMem(lpBytesReturned);//確保した領域を開放
         return Result;
     }
     //----------------------
@@ -1626,9 +1574,9 @@ namespace DsCamUpdater.Models
     {
         long Result = 0;
 
-        uint ret_size = (uint)Marshal.SizeOf(typeof(USBInterfaceDef.st_SetSystemDataParam));
+        uint nInBufferSize = (uint)Marshal.SizeOf(typeof(USBInterfaceDef.st_SetSystemDataParam));
 
-        Result = this._SetSystemData(gHandle, pSetSysDataPrm, ret_size);
+        Result = this._SetSystemData(gHandle, pSetSysDataPrm, nInBufferSize);
         if (Result == 0)
         {
             return true;
@@ -1645,11 +1593,9 @@ namespace DsCamUpdater.Models
         //     デフォルト用
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
-
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
-        IntPtr lpBytesPtr = IntPtr.Zero;
+        IntPtr lpBytesReturned = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
+
         uint dwIoControlCode = this.CTL_CODE(0x22, 20, 0, 0);           //IOCTL_SET_SYSTEMDATA
 
 
@@ -1657,8 +1603,8 @@ namespace DsCamUpdater.Models
         {
             bool bResult = this.ExDeviceIoControl(hDevice, dwIoControlCode,
                                                 lpInBuffer, nInBufferSize,
-                                                lpBytesPtr, 0,
-                                                nOverLapped);
+                                                IntPtr.Zero, 0,
+                                                lpBytesReturned);
 
             if (bResult == false)
             {
@@ -1674,20 +1620,20 @@ namespace DsCamUpdater.Models
             Result = 0x06;
         }
 
-        Marshal.FreeCoTaskMem(nOverLapped);//確保した領域を開放
+        Marshal.FreeCoTaskMem(lpBytesReturned);//確保した領域を開放
         return Result;
     }
     //----------------------
     //     GET FRAME
     //----------------------
-    public bool GetFrame(IntPtr pGetSysDataPrm, IntPtr pGetInfoPrm)
+    public bool GetFrame(IntPtr pGetFramePrm, IntPtr pGetInfoPrm)
     {
         long Result = 0;
 
-        uint pGetSysDataPrmSize = (uint)Marshal.SizeOf(typeof(USBInterfaceDef.st_GetFrameParam));
+        uint pGetFramePrmSize = (uint)Marshal.SizeOf(typeof(USBInterfaceDef.st_GetFrameParam));
         uint pGetInfoPrmSize = (uint)Marshal.SizeOf(typeof(USBInterfaceDef.st_GetFrameInfo));
 
-        Result = this._GetFrame(gHandle, pGetSysDataPrm, pGetSysDataPrmSize, pGetInfoPrm, pGetInfoPrmSize);
+        Result = this._GetFrame(gHandle, pGetFramePrm, pGetFramePrmSize, pGetInfoPrm, pGetInfoPrmSize);
 
         if (Result == 0)
         {
@@ -1706,11 +1652,9 @@ namespace DsCamUpdater.Models
         //     デフォルト用
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
-
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
-        IntPtr lpBytesPtr = IntPtr.Zero;
+        IntPtr lpBytesReturned = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
+
         uint dwIoControlCode = this.CTL_CODE(0x22, 21, 0, 0);           //IOCTL_GET_FRAME
 
         if (hDevice != new IntPtr(-1))
@@ -1718,7 +1662,7 @@ namespace DsCamUpdater.Models
             bool bResult = this.ExDeviceIoControl(hDevice, dwIoControlCode,
                                                 lpInBuffer, nInBufferSize,
                                                 lpOutBuffer, nOutInBuffSize,
-                                                nOverLapped);
+                                                lpBytesReturned);
 
             if (bResult == false)
             {
@@ -1734,7 +1678,7 @@ namespace DsCamUpdater.Models
             Result = 0x06;
         }
 
-        Marshal.FreeCoTaskMem(nOverLapped);//確保した領域を開放
+        Marshal.FreeCoTaskMem(lpBytesReturned);//確保した領域を開放
         return Result;
     }
     //----------------------
@@ -1756,7 +1700,6 @@ namespace DsCamUpdater.Models
     public long _GetBufferTable(IntPtr hDevice, IntPtr lpInBuffer, uint nInBufferSize, IntPtr lpOutBuffer, ref uint nOutInBuffSize, IntPtr dwBytesPtr)
     {
         long Result;
-        IntPtr lpBytesPtr = IntPtr.Zero;
 
         uint dwIoControlCode = this.CTL_CODE(0x22, 22, 0, 0);           //IOCTL_GET_BUFFER_TABLE
 
@@ -1807,8 +1750,7 @@ namespace DsCamUpdater.Models
         //     デフォルト用
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem((Marshal.SizeOf(typeof(System.Int32))));
+        IntPtr lpBytesReturned = Marshal.AllocCoTaskMem((Marshal.SizeOf(typeof(System.Int32))));
 
         uint dwIoControlCode = this.CTL_CODE(0x22, 23, 0, 0);           //IOCTL_GET_REQUEST
 
@@ -1817,7 +1759,7 @@ namespace DsCamUpdater.Models
             bool bResult = this.ExDeviceIoControl(hDevice, dwIoControlCode,
                                                 lpInBuffer, (uint)nInBufferSize,
                                                 lpOutBuffer, (uint)(ushort)nOutBufferSize,
-                                                nOverLapped);//DWORD BYTE
+                                                lpBytesReturned);//DWORD BYTE
 
             if (bResult == false)
             {
@@ -1833,7 +1775,7 @@ namespace DsCamUpdater.Models
             Result = 0x06;
         }
 
-        Marshal.FreeCoTaskMem(nOverLapped);//確保した領域を開放
+        Marshal.FreeCoTaskMem(lpBytesReturned);//確保した領域を開放
         return Result;
     }
     //----------------------
@@ -1843,8 +1785,8 @@ namespace DsCamUpdater.Models
     {
         int TempSize = (int)(st_setRequestParam.wLength) + Marshal.SizeOf(typeof(USBInterfaceDef.st_setRequestParam)) - Marshal.SizeOf(typeof(IntPtr));
         IntPtr pDataPtr = Marshal.AllocCoTaskMem(TempSize);		//input data用のバッファエリアを取得
-        int lpBufferSize = Marshal.SizeOf(typeof(USBInterfaceDef.st_setRequestParam));
-        IntPtr lpTempPtr = Marshal.AllocHGlobal(lpBufferSize);	//ヘッダ取得用
+        int nBufferSize = Marshal.SizeOf(typeof(USBInterfaceDef.st_setRequestParam));
+        IntPtr lpTempPtr = Marshal.AllocHGlobal(nBufferSize);	//ヘッダ取得用
         Marshal.StructureToPtr(st_setRequestParam, lpTempPtr, false);
 
         byte[] buffA = new byte[TempSize];
@@ -1875,18 +1817,15 @@ namespace DsCamUpdater.Models
     {
         long Result;
         int BytesReturned = 0;
-        IntPtr lpBytesReturnedPtr = new IntPtr(BytesReturned);
-        int* nByteCnt = &BytesReturned;
-        lpBytesReturnedPtr = (IntPtr)(nByteCnt);
+        IntPtr lpBytesReturnedPtr = (IntPtr)(&BytesReturned);
 
-        IntPtr lpOverlapped = default(IntPtr);
         uint dwIoControlCode = this.CTL_CODE(0x22, 24, 0, 0);           //IOCTL_SET_REQUEST
 
         if (hDevice != new IntPtr(-1))
         {
             bool bResult = this.ExDeviceIoControl(hDevice, dwIoControlCode,
                                                 lpInBuffer, dwInBuffSize,
-                                                lpOverlapped, 0,
+                                                IntPtr.Zero, 0,
                                                 lpBytesReturnedPtr);			//USBドライバ呼び出し
 
             if (bResult == false)
@@ -1919,10 +1858,9 @@ namespace DsCamUpdater.Models
         overlapped = default(USBInterfaceDef.OVERLAPPED);
 
         overlapped.hEvent = USBInterfaceDef.CreateEvent(IntPtr.Zero, true, false, null);
-        uint lastError = (uint)Marshal.GetLastWin32Error();
 
-        IntPtr pNumPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(USBInterfaceDef.OVERLAPPED)));
-        Marshal.StructureToPtr(overlapped, pNumPtr, false);
+        IntPtr pOverlapped = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(USBInterfaceDef.OVERLAPPED)));
+        Marshal.StructureToPtr(overlapped, pOverlapped, false);
         bool bResult = USBInterfaceDef.DeviceIoControl(hDevice,				//このDeviceIoControlがUSBデバイスドライバを呼んでいる
                                                     dwIoControlCode,
                                                     lpInBuffer,
@@ -1930,19 +1868,19 @@ namespace DsCamUpdater.Models
                                                     lpOutBuffer,
                                                     nOutBufferSize,
                                                     lpBytesReturned,
-                                                    pNumPtr);
+                                                    pOverlapped);
 
-        uint lastError2 = (uint)Marshal.GetLastWin32Error();
+        uint lastError = (uint)Marshal.GetLastWin32Error();
 
-        if ((bResult == false) && (lastError2 == USBInterfaceDef.ERROR_IO_PENDING))
+        if ((bResult == false) && (lastError == USBInterfaceDef.ERROR_IO_PENDING))
         {
             bResult = USBInterfaceDef.GetOverlappedResult(hDevice,
-                                                        pNumPtr,
+                                                        pOverlapped,
                                                         lpBytesReturned,
                                                         true);
         }
         USBInterfaceDef.CloseHandle(overlapped.hEvent);			//EVENT → event を削除
-        Marshal.FreeHGlobal(pNumPtr);
+        Marshal.FreeHGlobal(pOverlapped);
         return bResult;
     }
     //----------------------
@@ -1979,20 +1917,17 @@ namespace DsCamUpdater.Models
         //     デフォルト用
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
-
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
-        IntPtr lpBytesPtr = IntPtr.Zero;
+        IntPtr lpBytesReturned = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
+
         uint dwIoControlCode = this.CTL_CODE(0x22, 255, 0, 0);          //IOCTL_GET_USB_MODE
-        IntPtr lpSysSupport = IntPtr.Zero;
 
         if (hDevice != new IntPtr(-1))
         {
             bool bResult = this.ExDeviceIoControl(hDevice, dwIoControlCode,
-                                                lpSysSupport, 0,
+                                                IntPtr.Zero, 0,
                                                 lpOutBuffer, nOutInBuffSize,
-                                                nOverLapped);
+                                                lpBytesReturned);
 
             if (bResult == false)
             {
@@ -2008,22 +1943,15 @@ namespace DsCamUpdater.Models
             Result = 0x06;
         }
 
-        Marshal.FreeCoTaskMem(nOverLapped);//確保した領域を開放
+        Marshal.FreeCoTaskMem(lpBytesReturned);//確保した領域を開放
         return Result;
     }
     //----------------------
     //      SET USB MODE
     //----------------------
-    public unsafe bool SetUsbMode(byte bMode)
+    public bool SetUsbMode(byte bMode)
     {
-        byte bTmp = 0x00;
-        IntPtr pTmp = new IntPtr(bTmp);
         long Result = 0;
-        unsafe
-        {
-            byte* pNum = &bTmp;
-            pTmp = (IntPtr)pNum;
-        }
 
         USBInterfaceDef.st_SetUsbModeParam st_SetUsbModeParam;
         st_SetUsbModeParam.bUsbMode = bMode;
@@ -2050,11 +1978,9 @@ namespace DsCamUpdater.Models
         //     デフォルト用
         //----------------------         
         // __in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        IntPtr nOverLapped; //__in_opt  LPOVERLAPPED lpOverlapped OPTIONAL
-        nOverLapped = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
-
         // lpBytesReturned	: 出力バッファに返されるデータのサイズのバイト数
-        IntPtr lpBytesPtr = IntPtr.Zero;
+        IntPtr lpBytesReturned = Marshal.AllocCoTaskMem(Marshal.SizeOf(BytesReturned));
+
         uint dwIoControlCode = this.CTL_CODE(0x22, 35, 0, 0);           //IOCTL_SET_USB_MODE
 
 
@@ -2062,8 +1988,8 @@ namespace DsCamUpdater.Models
         {
             bool bResult = this.ExDeviceIoControl(hDevice, dwIoControlCode,
                                                 lpInBuffer, nInBufferSize,
-                                                lpBytesPtr, 0,
-                                                nOverLapped);
+                                                IntPtr.Zero, 0,
+                                                lpBytesReturned);
             MessageBox.Show(bResult.ToString());
 
             if (bResult == false)
@@ -2080,7 +2006,7 @@ namespace DsCamUpdater.Models
             Result = 0x06;
         }
 
-        Marshal.FreeCoTaskMem(nOverLapped);//確保した領域を開放
+        Marshal.FreeCoTaskMem(lpBytesReturned);//確保した領域を開放
         return Result;
     }
 }
