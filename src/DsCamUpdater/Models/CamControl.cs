@@ -45,7 +45,7 @@ namespace DsCamUpdater.Models
         public void GetErrorCode()
         {
             Boolean ret = true;
-            Byte bReq, bCs;
+            Byte bmRequestType, bRequest;
             UInt16 wIndex, wValue, wLength;
 
             Byte[] ucBuf = new Byte[4];                                      // For buffer
@@ -53,14 +53,14 @@ namespace DsCamUpdater.Models
             if( m_Device.IsDeviceOpened() == false ) { return; }
 
 
-            bReq = 0xC1;                                                      // Get Value
-            bCs  = (byte)0x81;
+            bmRequestType = 0xC1;                                             // Get Value
+            bRequest = (byte)BREQUEST.GET_CUR;
 
             wValue  = 5;                                                   // Control Selector
             wIndex  = (0 << 8) | 0;
             wLength = 1;                                                   // Data Length
 
-            ret = m_Device.ReadVendor(bReq, bCs, wValue, wIndex, wLength, ref ucBuf);
+            ret = m_Device.ReadVendor(bmRequestType, bRequest, wValue, wIndex, wLength, ref ucBuf);
 
             if (ret == false)
             {
@@ -68,8 +68,6 @@ namespace DsCamUpdater.Models
             }
 
             Glb.st_LastErrorInfo.dwCamaraStatus = ucBuf[0];
-
-            string strtemp = "";
         }
 
         // カレント値を読み込む
@@ -83,8 +81,8 @@ namespace DsCamUpdater.Models
             Boolean ret = true;
             if (m_Device.IsDeviceOpened() == false) { return; }
 
-            byte bReq = 0xC1;
-            byte bCs  = 0x81;
+            byte bmRequestType = 0xC1;
+            byte bRequest = (byte)BREQUEST.GET_CUR;
 
             ushort wValue = 1;
             ushort wIndex = selector;
@@ -92,7 +90,7 @@ namespace DsCamUpdater.Models
 
             buf = new byte[wLength];
 
-            ret = m_Device.ReadVendor(bReq, bCs, wValue, wIndex, wLength, ref buf);
+            ret = m_Device.ReadVendor(bmRequestType, bRequest, wValue, wIndex, wLength, ref buf);
         }
 
         // 系統、調色、アンチシェイク、キャリブレーションデータ書込み
@@ -104,11 +102,11 @@ namespace DsCamUpdater.Models
 
             Glb.m_bSysDataWritingFlag = true;
 
-            int width = SendBulk(wIndex, filePath);
+            int result = SendBulk(wIndex, filePath);
 
             Glb.m_bSysDataWritingFlag = false;
 
-            return width;
+            return result;
         }
 
         // カメラから切断したときにVendorスレッドを解除 
@@ -139,9 +137,9 @@ namespace DsCamUpdater.Models
                              )
 
         {
-            int width;
-            int indate = 0;
-            byte[] pWritedate;
+            int readSize;
+            int dataSize = 0;
+            byte[] pWriteData;
             bool ret = false;
 
             // Open File
@@ -160,27 +158,27 @@ namespace DsCamUpdater.Models
             }
 
             FileInfo file = new FileInfo(strPathFile);
-            indate = (int)file.Length;
+            dataSize = (int)file.Length;
 
             // Read Buffer
-            pWritedate = new byte[indate];
-            width = fsWriteFile.Read(pWritedate,
+            pWriteData = new byte[dataSize];
+            readSize = fsWriteFile.Read(pWriteData,
                                       0, 
-                                      indate);
+                                      dataSize);
 
             // File Close
             fsWriteFile.Close();
 
 
-            if (width < 1)
+            if (readSize < 1)
             {
-                pWritedate = null;
+                pWriteData = null;
                 return -1;
             }
 
-            ret = m_Device.BulkOut(ref pWritedate, (uint)indate, index);
+            ret = m_Device.BulkOut(ref pWriteData, (uint)dataSize, index);
 
-            pWritedate = null;
+            pWriteData = null;
             if (ret == false)
             {
                 return -2;
