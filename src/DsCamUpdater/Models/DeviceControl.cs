@@ -270,7 +270,7 @@ namespace DsCamUpdater.Models
 
 
                 blnRet = cUSB.GetRequest(ptrGetRequestParam,
-                                                (IntPtr)Glb.sDeviceRequest.pData,
+                                                Glb.sDeviceRequest.pData,
                                                 Glb.st_getRequestParam.wLength);
 
 

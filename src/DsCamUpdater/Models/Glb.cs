@@ -15,7 +15,7 @@ namespace DsCamUpdater.Models
 
         public static bool ResetHandleEnable = false;
 
-        public static USBInterfaceDef.SP_DEVICE_INTERFACE_DETAIL_DATA DtailData = new USBInterfaceDef.SP_DEVICE_INTERFACE_DETAIL_DATA();
+        public static USBInterfaceDef.SP_DEVICE_INTERFACE_DETAIL_DATA DetailData = new USBInterfaceDef.SP_DEVICE_INTERFACE_DETAIL_DATA();
         public static USBInterfaceDef.SP_DEVINFO_DATA InfoData = new USBInterfaceDef.SP_DEVINFO_DATA();
         public static USBInterfaceDef.SP_DEVICE_INTERFACE_DETAIL_DATA ifDetail = new USBInterfaceDef.SP_DEVICE_INTERFACE_DETAIL_DATA();
 
@@ -26,8 +26,6 @@ namespace DsCamUpdater.Models
         public static USBInterfaceDef.st_TransErrorEvent st_TransErrorEvent = new USBInterfaceDef.st_TransErrorEvent();
 
         public static USBInterfaceDef.st_Version st_Version = new USBInterfaceDef.st_Version();
-        [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private static USBInterfaceDef.st_GetCtrlSupport stGetCtrlSupport = new USBInterfaceDef.st_GetCtrlSupport();
 
 
 
@@ -45,11 +43,7 @@ namespace DsCamUpdater.Models
         public static USBInterfaceDef.st_ImageSupportInfo st_ImageSupportInfo = new USBInterfaceDef.st_ImageSupportInfo();
         public static USBInterfaceDef.st_ImageAttributeInfo st_ImageAttributeInfo = new USBInterfaceDef.st_ImageAttributeInfo();
         public static USBInterfaceDef.st_ImageAttributeParam st_ImageAttributeParam = new USBInterfaceDef.st_ImageAttributeParam();
-        
-        
-        [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private static USBInterfaceDef.st_ImageCurrentInfo stImageCurrentInfo = new USBInterfaceDef.st_ImageCurrentInfo();
-        
+
 
 
         public static USBInterfaceDef.st_ImageTransferParam st_ImageTransferParam = new USBInterfaceDef.st_ImageTransferParam();
@@ -106,15 +100,7 @@ namespace DsCamUpdater.Models
 
         public static bool m_bImageFormatDebugFlag { get; set; } = false;
 
-        public static USBInterfaceDef.st_GetCtrlSupport st_GetCtrlSupport
-        {
-            get => stGetCtrlSupport;
-            set => stGetCtrlSupport = value;
-        }
-        public static USBInterfaceDef.st_ImageCurrentInfo st_ImageCurrentInfo
-        {
-            get => stImageCurrentInfo;
-            set => stImageCurrentInfo = value;
-        }
+        public static USBInterfaceDef.st_GetCtrlSupport st_GetCtrlSupport { get; set; } = new USBInterfaceDef.st_GetCtrlSupport();
+        public static USBInterfaceDef.st_ImageCurrentInfo st_ImageCurrentInfo { get; set; } = new USBInterfaceDef.st_ImageCurrentInfo();
     }
 }

@@ -27,9 +27,9 @@ namespace DsCamUpdater
         {
             string imagePath = "DsCamUpdater.Resource.bellerio_logo.png";
             BitmapImage bitmap = new BitmapImage();
-            bitmap. BeginInit();
-            Assembly aseembly = Assembly.GetExecutingAssembly();
-            Stream resource = aseembly.GetManifestResourceStream(imagePath);
+            bitmap.BeginInit();
+            Assembly assembly = Assembly.GetExecutingAssembly();
+            Stream resource = assembly.GetManifestResourceStream(imagePath);
             bitmap.StreamSource = resource;
             bitmap.EndInit();
             this.LogoImage.Source = bitmap;
